@@ -569,7 +569,7 @@ namespace Microsoft.SDAuthUtil
 					throw(new Exception(this.m_localizationResourceManager.GetString("SocketTransportFailure")));
 				}
 		
-				DropPublicKeyAndUserMachineInfoToFile( Encoding.ASCII.GetBytes(szPath.ToString()+"\\PubKey.blb"), hCryptProv, hXchgKey);
+				DropPublicKeyAndUserMachineInfoToFile( Encoding.ASCII.GetBytes(szPath.ToString()+"\\PubKey.blb\0"), hCryptProv, hXchgKey);
 
 				// Sent PubKey to target
 				TCPFileToDevice( szPath.ToString()+"\\PubKey.blb");
@@ -578,8 +578,8 @@ namespace Microsoft.SDAuthUtil
 				TCPFileFromDevice( szPath.ToString()+"\\TempEncodedSessionKey.blb");
 
 				// Process the received encrypted session key
-				if( ProcessFileFromDevice(Encoding.ASCII.GetBytes(szPath.ToString()), 
-					Encoding.ASCII.GetBytes(szPath.ToString()+"\\TempEncodedSessionKey.blb")) == 0 )
+				if( ProcessFileFromDevice(Encoding.ASCII.GetBytes(szPath.ToString()+"\0"), 
+					Encoding.ASCII.GetBytes(szPath.ToString()+"\\TempEncodedSessionKey.blb\0")) == 0 )
 				{
 					throw(new Exception(this.m_localizationResourceManager.GetString("ProcessPREPInfoFailure")));
 				}
