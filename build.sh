@@ -6,6 +6,8 @@ cd "$(dirname "$0")"
 dotnet build DeviceTools.slnx -nologo -v q
 gcc -shared -fPIC -Wall -o bin/libshell32.so stubs/shell32.c
 gcc -shared -fPIC -Wall -o bin/libCryptoAPIWrapper.so stubs/CryptoAPIWrapper.c -lcrypto
+gcc -shared -fPIC -Wall -o bin/librapi.Dll.so stubs/rapi.c
+gcc -shared -fPIC -Wall -o bin/libkernel32.Dll.so stubs/rapi.c
 [ "$1" = test ] || exit 0
 
 export MONO_IOMAP=all MONO_REGISTRY_PATH=$(mktemp -d)

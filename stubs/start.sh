@@ -12,6 +12,10 @@ export MONO_IOMAP=all MONO_REGISTRY_PATH=$state/registry XDG_DATA_HOME=$state/ap
 mkdir -p $MONO_REGISTRY_PATH/LocalMachine/software/microsoft/.netframework $XDG_DATA_HOME
 echo "<values><value name=\"sdkInstallRootv1.1\" type=\"string\">${stubs//\//\\}\\sdk\\SDK\\v1.1\\</value></values>" \
 	> $MONO_REGISTRY_PATH/LocalMachine/software/microsoft/.netframework/values.xml
+# The sample datastore, where WinCECPU's LoadDataStore looks; a saved one is kept.
+datastore=$XDG_DATA_HOME/Microsoft/VisualStudio/devices/7.1/conman_ds
+mkdir -p $datastore
+cp -n "$stubs/conman_ds/datastore.xml" $datastore/
 program=$1
 shift
 exec mono "$stubs/../bin/$program.exe" "$@"

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.DeviceConnectivity;
+using Win32 = Microsoft.SDAuthUtil.Form1;
 
 
 namespace WinCECPU
@@ -711,6 +712,7 @@ namespace WinCECPU
 			// If the constructor cleared StatusOK, the process ends without showing the form.
 			if( oMainForm.StatusOK==true )
 			{
+				if( oMainForm.DataStoreLoaded==false ) oMainForm.LoadDataStoreFailed();
 				Application.Run(oMainForm);
 			}
 		}
