@@ -44,7 +44,7 @@ namespace Tests
 				}
 			};
 			timer.Start();
-			program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			program.Assembly.EntryPoint.Invoke(null, null);
 			timer.Dispose();
 			return boxes;
 		}
