@@ -47,13 +47,13 @@ namespace Tests
 		}
 
 		/// <summary>A device on 127.0.0.1:9840 that runs the script on one connection.</summary>
-		Thread Device(Action<Device, Socket> script)
+		void Device(Action<Device, Socket> script)
 		{
 			device?.Join(10000);
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 9840);
 			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			listener.Start();
-			Thread thread = device = new Thread(() =>
+			device = new Thread(() =>
 			{
 				using (Socket socket = listener.AcceptSocket())
 				{
@@ -62,8 +62,7 @@ namespace Tests
 				}
 				listener.Stop();
 			});
-			thread.Start();
-			return thread;
+			device.Start();
 		}
 
 		static List<string> SetUpDevice(params Action<Form>[] then)
