@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Resources;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -143,6 +144,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SetUpDeviceOnlyReadsTheSdkFiles()
+		{
+			Device((d, s) => d.Serve("4"));
+			List<string> boxes;
+			// Another reader that allows only reading, as a read-only install does.
+			using (new FileStream(Path.Combine(target, "ConmanClient.exe"), FileMode.Open, FileAccess.Read, FileShare.Read))
+				boxes = SetUpDevice(f => FormDriver.Click(f, "btnDisconnect"));
+			Assert.Equal(new[] { S("PrepSuccess") }, boxes);
+		}
+
+		[Fact]
 		public void UnknownPlatformIsUnrecognized()
 		{
 			Device((d, s) => d.Serve("99"));
@@ -184,6 +196,27 @@ namespace Tests
 			AssertPrepFailure("ProcessPREPInfoFailure", SetUpDevice(Close));
 		}
 
+		[Fact]
+		public void ChunkArrivingInPiecesIsReceivedWhole()
+		{
+			Device((d, s) =>
+			{
+				d.ReceiveCommand();
+				d.ReceiveFile();
+				d.Send("10", 20);
+				d.ReceiveAck();
+				d.Send("10", 20);
+				d.ReceiveAck();
+				s.Send(Encoding.ASCII.GetBytes("01234"));
+				Thread.Sleep(500);
+				s.Send(Encoding.ASCII.GetBytes("56789"));
+				d.ReceiveAck();
+				d.ReceiveCommand();
+			});
+			AssertPrepFailure("ProcessPREPInfoFailure", SetUpDevice(Close));
+			Assert.Equal("0123456789", File.ReadAllText(Path.Combine(appData, "TempEncodedSessionKey.blb")));
+		}
+
 		static void AssertPrepFailure(string key, List<string> boxes)
 		{
 			Assert.Single(boxes);
@@ -205,7 +238,7 @@ namespace Tests
 				d.Send("0", 10);
 				d.ReceiveCommand();
 			});
-			Assert.Equal(new[] { S("FailToLaunchConmanClient"), S("PrepSuccess") }, SetUpDevice(Close));
+			Assert.Equal(new[] { S("FailToLaunchConmanClient") }, SetUpDevice(Close));
 		}
 
 		[Fact]

@@ -145,14 +145,19 @@ namespace Tests
 		public void MissingDatastoreIsReported()
 		{
 			File.Delete(datastore);
+			Device("2577");
 			bool[] enabled = null;
+			string current = null;
 			List<string> boxes = FormDriver.Run(typeof(Form1), new DialogResult[0], f =>
 			{
 				enabled = new[] { FormDriver.Get<Button>(f, "buttonConfig").Enabled, FormDriver.Get<ComboBox>(f, "comboBox1").Enabled };
+				FormDriver.Click(f, "buttonRefresh");
+				current = Current(f);
 				f.Close();
 			});
 			Assert.Equal(new[] { "You must open a Smart Device application\nbefore run this Add-In." }, boxes);
 			Assert.Equal(new[] { false, false }, enabled);
+			Assert.Equal("(Not configured)", current);
 		}
 
 		[Fact]

@@ -72,6 +72,10 @@ namespace DelEmuSkin
             catch
             {
                 System.Console.WriteLine("Couldn't write to file " + OutputFile);
+                if (origstream != null)
+                {
+                    origstream.Close();
+                }
                 bSearch = false;
             }
             
@@ -87,7 +91,7 @@ namespace DelEmuSkin
                     bskinlist = false;
 
                     // Try the search, only if at least as many bytes as the search string are in the buffer
-                    for (int j = 0; j < numRead - search_string_len; j++)
+                    for (int j = 0; j <= numRead - search_string_len; j++)
                     {
                         bskinlist = true;
                         nskinlist = j;

@@ -60,9 +60,9 @@ namespace WinCECPU
 			if ( hResult == NO_ERROR )
 			{
 				// nTimeout is in milliseconds. Any result other than WAIT_OBJECT_0, including a
-				// timeout, leaves bResult false.
+				// timeout, or a failed initialization leaves bResult false.
 				hResult = WaitForSingleObject(rapi_init.heRapiInit, (uint)nTimeout);
-				if ( hResult == WAIT_OBJECT_0 )
+				if ( hResult == WAIT_OBJECT_0 && rapi_init.hrRapiInit == NO_ERROR )
 				{
 					//initialization succeeded
 					CeGetSystemInfo(ref rapi_info);	// get system information
@@ -71,6 +71,11 @@ namespace WinCECPU
 					// filled by CeGetSystemInfo.
 					nCPUType = rapi_info.dwProcessorType;
 					bResult = true;
+				}
+				else
+				{
+					// The session was started, so it is ended even when the device did not answer.
+					CeRapiUninit();
 				}
 			}
 
@@ -313,7 +318,7 @@ namespace WinCECPU
 		private System.Windows.Forms.Label label2;
 		private ConManHelper m_cmHelper;
 		private System.Windows.Forms.Label label3;
-		ConManHelper.ArchMap[] m_archMaps = null;
+		ConManHelper.ArchMap[] m_archMaps = new ConManHelper.ArchMap[0];
 		private System.Windows.Forms.Button button3;
         private System.Windows.Forms.Button buttonConfig;
         private System.Windows.Forms.GroupBox groupBoxGetConfig;
@@ -653,7 +658,7 @@ namespace WinCECPU
 			else
 			{
 				// Existing configuration found
-				if( m_archMaps[iFound].Arch == strNewArchitecture )
+				if( m_archMaps[iFound].Arch == strNewArchitecture || ( String.Compare(strNewArchitecture, cpuArmV4I, true) == 0 && m_archMaps[iFound].Arch == cpuArmV4T ) )
 				{
 					// Already configured for this architecture
 					System.Windows.Forms.MessageBox.Show(msgAlreadyConfigured, msgCaption);
@@ -664,10 +669,9 @@ namespace WinCECPU
 					result = System.Windows.Forms.MessageBox.Show(msgOverride1 + m_archMaps[iFound].Arch + msgOverride2, msgCaption, MessageBoxButtons.YesNo);
 					if( result == DialogResult.Yes )
 					{
-						// The old entry is removed first, and AddArchMap below writes the new one
-						// under the same CPU type key.
-						m_cmHelper.RemoveArchMap(strCPUType);
-						bAddConfig = true;
+						// The old entry is removed first, and only once that succeeds does AddArchMap
+						// below write the new one under the same CPU type key.
+						bAddConfig = m_cmHelper.RemoveArchMap(strCPUType);
 					}
 				}
 			}

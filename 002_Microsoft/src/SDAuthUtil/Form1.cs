@@ -359,6 +359,7 @@ namespace SDAuthUtil
 			catch (System.Net.Sockets.SocketException socketExcep)
 			{
 				bSuccess=false;
+				connSocket.Close();
 				MessageBox.Show("Device IP address not found. Run the device component of this utility to find the IP address of the device. " + "\n" + socketExcep.ToString(), APP_NAME);	
 				lblStatus.Text = "Status:  Connection failed";
 
@@ -390,12 +391,13 @@ namespace SDAuthUtil
 					if(bIsOK)
 					{
 						// Prep runs only after a successful connect, and the launch only after a
-						// successful prep. Exceptions from DoLaunchConman reach the catch below.
+						// successful prep. Exceptions from DoLaunchConman reach the catch below;
+						// a failed launch shows its own message in place of the success message.
 						bIsOK = DoPrepDevice();
 						if(bIsOK)
 						{
-							DoLaunchConman();
-							MessageBox.Show("Device has been prepped and ConmanClient.exe has been successfully launched!", APP_NAME);
+							if(DoLaunchConman())
+								MessageBox.Show("Device has been prepped and ConmanClient.exe has been successfully launched!", APP_NAME);
 						}
 					}
 				}
@@ -423,14 +425,7 @@ namespace SDAuthUtil
 				if(connSocket.Connected == true)
 				{
 					connSocket.Shutdown(SocketShutdown.Both);
-					connSocket.Close();
 				}
-				lblStatus.Text = "Status:  Not Connected";
-
-
-				// If any step above throws, the status text and btnConnect stay in the connected
-				// state.
-				DisableConnectedRequiredButtons(); 
 				
 			}
 			catch (System.Net.Sockets.SocketException socketExcep)
@@ -441,6 +436,13 @@ namespace SDAuthUtil
 			{
 				MessageBox.Show("Unknown error occured during disconnect!  " + "\n" + excep.ToString(), APP_NAME);
 			
+			}
+			finally
+			{
+				// Even when a step above throws, the socket is released and btnConnect enabled again.
+				connSocket.Close();
+				lblStatus.Text = "Status:  Not Connected";
+				DisableConnectedRequiredButtons(); 
 			}
 		
 		
@@ -464,7 +466,9 @@ namespace SDAuthUtil
 			byte [] receiveBuffer = new byte[100];
 			
 			//open file to send to device
-			BinaryReader fileReader = new BinaryReader(new FileStream(localFileName, FileMode.Open));
+			BinaryReader fileReader = new BinaryReader(new FileStream(localFileName, FileMode.Open, FileAccess.Read));
+			try
+			{
 
 			//inform the device how big the file is
 			connSocket.Send(System.Text.Encoding.ASCII.GetBytes(Convert.ToString(fileSize)));
@@ -516,9 +520,11 @@ namespace SDAuthUtil
 				dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
 				
 				}
-				
+			}
+			finally
+			{
 				fileReader.Close();
-			
+			}
 		}
 
 
@@ -543,6 +549,8 @@ namespace SDAuthUtil
 
 
 			BinaryWriter fileWriter = new BinaryWriter( new FileStream( localFileName, FileMode.Create ));
+			try
+			{
 		
 			int fileDataSent = 0;
 			int inCount;
@@ -555,14 +563,11 @@ namespace SDAuthUtil
 					// Chunk lengths are parsed as Int16, so a chunk above 32767 bytes throws here.
 					inCount = Convert.ToInt16(dummyString);
 					
-					//Allocate memory for reading and receiving another chunk of data
-					receiveBuffer = new byte[inCount]; 
-					
 					//acknowledge "OK"
 					connSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK"));
 					
-					//get a chunk of data
-					dummyVal = (uint)connSocket.Receive(receiveBuffer);
+					//get a chunk of data, which can arrive in several pieces
+					receiveBuffer = new BinaryReader(new NetworkStream(connSocket)).ReadBytes(inCount);
 				
 					//and write it 
 					//description in MSDN states data is wriiten at current file position
@@ -577,11 +582,11 @@ namespace SDAuthUtil
 					connSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK"));
 					
 				}
-			
-							
+			}
+			finally
+			{
 				fileWriter.Close();
-
-		
+			}
 		}
 
 		private bool DoPrepDevice()
@@ -641,7 +646,7 @@ namespace SDAuthUtil
 			return result;
 		}
 
-		private void DoLaunchConman()
+		private bool DoLaunchConman()
 		{
 			connSocket.Send(System.Text.Encoding.ASCII.GetBytes(Convert.ToString(COMMAND_LAUNCH_CONMAN)));
 
@@ -658,8 +663,7 @@ namespace SDAuthUtil
 			string targetDirToUse = "";
 
 			// The number the device reports must equal one of the platform constants. Any other
-			// value shows the message and leaves targetDirToUse empty, so the uploads below read
-			// from the Target directory itself.
+			// value shows the message and sends no files.
 			switch (deviceType)
 			{
 				case WINCE_3_ARM:
@@ -706,7 +710,7 @@ namespace SDAuthUtil
 					break;
 				default :
 					MessageBox.Show("Unrecognized device running SDAuthUtilDevice.exe", APP_NAME);
-					break;
+					return false;
 				}
 			sPathToConmanClient = new StringBuilder(m_pathToTargetDirectory + targetDirToUse);
 
@@ -725,6 +729,7 @@ namespace SDAuthUtil
 			int successVal = Convert.ToInt32(dummyString);
 			if (successVal == 0)
 				MessageBox.Show("Failed to launch ConmanClient.exe", APP_NAME);
+			return successVal != 0;
 		}
     }
 }

@@ -349,6 +349,7 @@ namespace Microsoft.SDAuthUtil
 			catch(SocketException e)
 			{
 				bErrorCode=false;
+				connSocket.Close();
 				MessageBox.Show(this.m_localizationResourceManager.GetString("DeviceIPNotFound")+e.ToString(), APP_NAME);
 				lblStatus.Text=this.m_localizationResourceManager.GetString("ConnectFailed");
 			}
@@ -384,10 +385,12 @@ namespace Microsoft.SDAuthUtil
 					bError=DoPrepDevice();
 					if( bError==true ) 
 					{
-						// Failures in the launch step are not returned. They surface through the
-						// outer catch, or as a separate message box before the success message.
-						DoLaunchConman();
-						MessageBox.Show(this.m_localizationResourceManager.GetString("PrepSuccess"), APP_NAME);
+						// A failed launch shows its own message in place of the success message.
+						// Exceptions from the launch step surface through the outer catch.
+						if( DoLaunchConman() )
+						{
+							MessageBox.Show(this.m_localizationResourceManager.GetString("PrepSuccess"), APP_NAME);
+						}
 					}
 				}
 			}
@@ -406,10 +409,7 @@ namespace Microsoft.SDAuthUtil
 				if( connSocket.Connected==true ) 
 				{
 					connSocket.Shutdown(SocketShutdown.Both);
-					connSocket.Close();
 				}
-				lblStatus.Text="Status:  Not Connected";
-				DisableConnectedRequiredButtons();
 			}			
 			catch(SocketException e)
 			{
@@ -418,6 +418,12 @@ namespace Microsoft.SDAuthUtil
 			catch( Exception e)
 			{
 				MessageBox.Show(this.m_localizationResourceManager.GetString("UnknownDisconnectFailure")+e.ToString(), APP_NAME);
+			}
+			finally
+			{
+				connSocket.Close();
+				lblStatus.Text="Status:  Not Connected";
+				DisableConnectedRequiredButtons();
 			}
 
 		}
@@ -447,7 +453,9 @@ namespace Microsoft.SDAuthUtil
 	
 			// Choose minimal buffer size to shove in the entire file.  Depending on the 
 			// target machine, this could be as small as 2K.  
-			BinaryReader r = new BinaryReader(new FileStream(localFileName, FileMode.Open));
+			BinaryReader r = new BinaryReader(new FileStream(localFileName, FileMode.Open, FileAccess.Read));
+			try
+			{
 			connSocket.Send(Encoding.ASCII.GetBytes(Convert.ToString(fileSize)));
 			byte[] messageBuffer=new byte[4];
 			connSocket.Receive(messageBuffer);
@@ -483,7 +491,11 @@ namespace Microsoft.SDAuthUtil
 				receivedMessage = Encoding.ASCII.GetString(messageBuffer);
 
 			}
-			r.Close();
+			}
+			finally
+			{
+				r.Close();
+			}
 		}
 
 		/// <summary>
@@ -505,7 +517,8 @@ namespace Microsoft.SDAuthUtil
 			}
 			connSocket.Send(Encoding.ASCII.GetBytes("OK"));
 			BinaryWriter w = new BinaryWriter(new FileStream(localFileName, FileMode.Create));
-
+			try
+			{
 			int tempLen;
 			int numBytesRead=0;
 			while( numBytesRead<fileSize )
@@ -523,16 +536,20 @@ namespace Microsoft.SDAuthUtil
 					w.Close();
 					throw(new Exception(this.m_localizationResourceManager.GetString("SocketTransportFailure")));
 				}
-				recvMessage = new byte[tempLen];
 				connSocket.Send(Encoding.ASCII.GetBytes("OK"));
-				connSocket.Receive(recvMessage);
+				// A chunk can arrive in several pieces; ReadBytes waits for all of them.
+				recvMessage = new BinaryReader(new NetworkStream(connSocket)).ReadBytes(tempLen);
 
 				w.Write(recvMessage);
 				w.Flush();
 				numBytesRead+=(int)recvMessage.Length;
 				connSocket.Send(Encoding.ASCII.GetBytes("OK"));		
 			}
-			w.Close();
+			}
+			finally
+			{
+				w.Close();
+			}
 		}
 
 		/// <summary>
@@ -607,8 +624,9 @@ namespace Microsoft.SDAuthUtil
 		/// <summary>
 		/// Asks the device for its platform code, then sends the three connection manager files
 		/// from the matching folder. Finally it reads the launch result, where 0 means failure.
+		/// Returns false when the platform is unknown or the launch failed.
 		/// </summary>
-		private void DoLaunchConman()
+		private bool DoLaunchConman()
 		{
 			int iErrorCode;
 
@@ -670,7 +688,7 @@ namespace Microsoft.SDAuthUtil
 					break;
 				default:
 					MessageBox.Show(this.m_localizationResourceManager.GetString("UnrecognizedDevice"), APP_NAME);
-					break;
+					return false;
 			}
 
 			path = new StringBuilder(this.m_pathToTargetDirectory+platformStr);
@@ -689,6 +707,7 @@ namespace Microsoft.SDAuthUtil
 			{
 				MessageBox.Show(this.m_localizationResourceManager.GetString("FailToLaunchConmanClient"), APP_NAME);
 			}
+			return iErrorCode != 0;
 		}
 		#endregion
 	}
