@@ -610,15 +610,15 @@ namespace SDAuthUtil
 				// The public key blob is written to disk first because TCPFileToDevice sends from
 				// a file. The device replies with an encrypted session key file, which the native
 				// code processes.
-				DropPublicKeyAndUserMachineInfoToFile(System.Text.Encoding.ASCII.GetBytes(szAppsDataFolderPath.ToString() + "\\PubKey.blb"), hCryptProv, hXchgKey);
+				DropPublicKeyAndUserMachineInfoToFile(System.Text.Encoding.ASCII.GetBytes(szAppsDataFolderPath.ToString() + "\\PubKey.blb\0"), hCryptProv, hXchgKey);
 
 				TCPFileToDevice(	szAppsDataFolderPath.ToString() + "\\PubKey.blb");
 
 				TCPFileFromDevice(	szAppsDataFolderPath.ToString() + "\\TempEncodedSessionKey.blb");
 
-				if (ProcessFileFromDevice(System.Text.Encoding.ASCII.GetBytes(szAppsDataFolderPath.ToString()), 
+				if (ProcessFileFromDevice(System.Text.Encoding.ASCII.GetBytes(szAppsDataFolderPath.ToString() + "\0"), 
 					System.Text.Encoding.ASCII.GetBytes(szAppsDataFolderPath.ToString() 
-					+ "\\TempEncodedSessionKey.blb")) == 0)
+					+ "\\TempEncodedSessionKey.blb\0")) == 0)
 					throw new System.Exception("Failure while processing PREP information from the device");
 
 				// The temporary key files are deleted only on this success path. Any exception
