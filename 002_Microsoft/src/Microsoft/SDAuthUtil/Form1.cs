@@ -111,7 +111,7 @@ namespace Microsoft.SDAuthUtil
 		public static bool GetCurrentUserAppData(System.Text.StringBuilder szRet)
 		{
 			int Ret;
-			Ret = SHGetFolderPath( 0, CSIDL_LOCAL_APPDATA, 0, 0,szRet );
+			Ret = SHGetFolderPath( 0, CSIDL_LOCAL_APPDATA, 0, SHGFP_TYPE_CURRENT,szRet );
 			if( Ret == 0 )
 				return true;
 			return false;
@@ -459,7 +459,6 @@ namespace Microsoft.SDAuthUtil
 			connSocket.Send(Encoding.ASCII.GetBytes(Convert.ToString(fileSize)));
 			byte[] messageBuffer=new byte[4];
 			connSocket.Receive(messageBuffer);
-			string receivedMessage = Encoding.ASCII.GetString(messageBuffer);
 
 			int bytesReadSoFar=0;
 			while( bytesReadSoFar<fileSize )
@@ -472,7 +471,6 @@ namespace Microsoft.SDAuthUtil
 					connSocket.Send(Encoding.ASCII.GetBytes(Convert.ToString(2048)));
 					messageBuffer=new byte[4];
 					connSocket.Receive(messageBuffer);
-					receivedMessage = Encoding.ASCII.GetString(messageBuffer);
 					bytesReadSoFar=bytesReadSoFar+2048;
 				}
 				else
@@ -481,14 +479,12 @@ namespace Microsoft.SDAuthUtil
 					connSocket.Send(Encoding.ASCII.GetBytes(Convert.ToString((int)(fileSize-bytesReadSoFar))));
 					messageBuffer=new byte[4];
 					connSocket.Receive(messageBuffer);
-					receivedMessage = Encoding.ASCII.GetString(messageBuffer);
 					bytesReadSoFar=bytesReadSoFar+((int)fileSize-bytesReadSoFar);
 				}
 			
 				connSocket.Send(buffer);
 				messageBuffer=new byte[4];
 				connSocket.Receive(messageBuffer);
-				receivedMessage = Encoding.ASCII.GetString(messageBuffer);
 
 			}
 			}
@@ -542,7 +538,7 @@ namespace Microsoft.SDAuthUtil
 
 				w.Write(recvMessage);
 				w.Flush();
-				numBytesRead+=(int)recvMessage.Length;
+				numBytesRead+=recvMessage.Length;
 				connSocket.Send(Encoding.ASCII.GetBytes("OK"));		
 			}
 			}
@@ -634,8 +630,8 @@ namespace Microsoft.SDAuthUtil
 
 			byte []message;
 			message=new byte[200];
-			uint recv=(uint)connSocket.Receive(message);
-			string receivedMessage = Encoding.ASCII.GetString(message,0,(int) recv);
+			int recv=connSocket.Receive(message);
+			string receivedMessage = Encoding.ASCII.GetString(message,0,recv);
 			// The reply is the platform number in ASCII decimal. It must equal one of the WINCE_*
 			// values below.
 			int platform = Convert.ToInt32(receivedMessage);
@@ -699,7 +695,7 @@ namespace Microsoft.SDAuthUtil
 
 			// Run the conmanclient on the target
 			message=new byte[10];
-			recv=(uint)connSocket.Receive(message);
+			connSocket.Receive(message);
 			receivedMessage=Encoding.ASCII.GetString(message);
 			iErrorCode = Convert.ToInt32(receivedMessage);
 			// The device replies with up to 10 bytes of decimal text.
