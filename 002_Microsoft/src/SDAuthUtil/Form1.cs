@@ -133,8 +133,7 @@ namespace SDAuthUtil
 				int n = Form1.SHGetFolderPath(0, CSIDL_LOCAL_APPDATA, 0, Form1.SHGFP_TYPE_CURRENT, szRet); 
 				// SHGetFolderPath returns 0 (S_OK) on success; any other HRESULT means szRet was
 				// not filled.
-				bool ret = n == 0;
-				return ret;
+				return n == 0;
 			}
 
 		/// <summary>
@@ -347,10 +346,10 @@ namespace SDAuthUtil
 
 				// The device listens on TCP port 9840. An invalid address makes IPAddress.Parse
 				// throw FormatException, which the general catch handles.
-				EndPoint btServerPoint = (EndPoint) new IPEndPoint(IPAddress.Parse(txtIPAddress.Text), 9840);
+				EndPoint destination = new IPEndPoint(IPAddress.Parse(txtIPAddress.Text), 9840);
 				
 				connSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				connSocket.Connect(btServerPoint);
+				connSocket.Connect(destination);
 
 				lblStatus.Text = "Status:  Connected";
 								
@@ -475,12 +474,9 @@ namespace SDAuthUtil
 
 			//acknowledge "OK"
 			receiveBuffer = new byte[4];
-			uint dummyVal;
-			string dummyString;
 			// The ack content is read but never checked; the wait only keeps this size message
 			// apart from the chunk length sent next.
-			dummyVal = (uint)connSocket.Receive(receiveBuffer);
-			dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+			connSocket.Receive(receiveBuffer);
 			
 			byte[] fileReadChunkBuffer;
 			int totalSent = 0;
@@ -496,8 +492,7 @@ namespace SDAuthUtil
 					connSocket.Send(System.Text.Encoding.ASCII.GetBytes(Convert.ToString(2048)));
 					//acknowledge "OK"
 					receiveBuffer = new byte[4];
-					dummyVal = (uint)connSocket.Receive(receiveBuffer);
-					dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+					connSocket.Receive(receiveBuffer);
 					totalSent = totalSent + 2048;
 				}
 				else
@@ -506,8 +501,7 @@ namespace SDAuthUtil
 					connSocket.Send(System.Text.Encoding.ASCII.GetBytes(Convert.ToString((int)fileSize - totalSent)));
 					//acknowledge "OK"
 					receiveBuffer = new byte[4];
-					dummyVal = (uint)connSocket.Receive(receiveBuffer);
-					dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+					connSocket.Receive(receiveBuffer);
 					totalSent = totalSent + ((int)fileSize -  totalSent);
 				}
 	
@@ -516,8 +510,7 @@ namespace SDAuthUtil
 			
 				//acknowledge "OK"
 				receiveBuffer = new byte[4];
-				dummyVal = (uint)connSocket.Receive(receiveBuffer);
-				dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+				connSocket.Receive(receiveBuffer);
 				
 				}
 			}
@@ -534,15 +527,13 @@ namespace SDAuthUtil
 		{
 		
 			byte [] receiveBuffer = new byte[20];
-			uint dummyVal;
-			string dummyString;
+			string receivedMessage;
 
 			//Get the file size
-			dummyVal = (uint)connSocket.Receive(receiveBuffer);
-			dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+			connSocket.Receive(receiveBuffer);
+			receivedMessage = System.Text.Encoding.ASCII.GetString(receiveBuffer);
 
-			byte [] outData = new byte[1]; //to store the request "OK"
-			int fileSize = Convert.ToInt32(dummyString);
+			int fileSize = Convert.ToInt32(receivedMessage);
 			
 			//acknowledge "OK"
 			connSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK"));
@@ -558,10 +549,10 @@ namespace SDAuthUtil
 				{
 					//get the size of the next chunk of data
 					receiveBuffer = new byte[20];
-					dummyVal = (uint)connSocket.Receive(receiveBuffer);
-					dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+					connSocket.Receive(receiveBuffer);
+					receivedMessage = System.Text.Encoding.ASCII.GetString(receiveBuffer);
 					// Chunk lengths are parsed as Int16, so a chunk above 32767 bytes throws here.
-					inCount = Convert.ToInt16(dummyString);
+					inCount = Convert.ToInt16(receivedMessage);
 					
 					//acknowledge "OK"
 					connSocket.Send(System.Text.Encoding.ASCII.GetBytes("OK"));
@@ -651,14 +642,14 @@ namespace SDAuthUtil
 			connSocket.Send(System.Text.Encoding.ASCII.GetBytes(Convert.ToString(COMMAND_LAUNCH_CONMAN)));
 
 			//find out the processor type of the device
-			uint dummyVal;
-			string dummyString;
+			int bytesReceived;
+			string receivedMessage;
 			byte [] receiveBuffer = new byte[200];
-			dummyVal = (uint)connSocket.Receive(receiveBuffer);
+			bytesReceived = connSocket.Receive(receiveBuffer);
 			// Only the bytes actually received are decoded, so unused buffer space does not reach
 			// Convert.ToInt32.
-			dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer, 0, (int)dummyVal);
-			int deviceType = Convert.ToInt32(dummyString);
+			receivedMessage = System.Text.Encoding.ASCII.GetString(receiveBuffer, 0, bytesReceived);
+			int deviceType = Convert.ToInt32(receivedMessage);
 			StringBuilder sPathToConmanClient;
 			string targetDirToUse = "";
 
@@ -722,11 +713,11 @@ namespace SDAuthUtil
 			TCPFileToDevice(sPathToConmanClient + "cmtnpt_TcpAccept.dll");
 
 			receiveBuffer = new byte[10];
-			dummyVal = (uint)connSocket.Receive(receiveBuffer);
-			dummyString = System.Text.Encoding.ASCII.GetString(receiveBuffer);
+			connSocket.Receive(receiveBuffer);
+			receivedMessage = System.Text.Encoding.ASCII.GetString(receiveBuffer);
 			// The device answers 0 when the launch failed. A non-numeric reply throws, and
 			// btnConnect_Click catches it.
-			int successVal = Convert.ToInt32(dummyString);
+			int successVal = Convert.ToInt32(receivedMessage);
 			if (successVal == 0)
 				MessageBox.Show("Failed to launch ConmanClient.exe", APP_NAME);
 			return successVal != 0;
