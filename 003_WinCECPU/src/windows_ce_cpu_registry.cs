@@ -202,21 +202,21 @@ namespace WinCECPU
 		public ArchMap[] GetArchMaps()
 		{
 			ArchMap[] archMaps = null;
-			IEnumerator enum2 = ((INode) m_nodeArchMap).EnumeratePropertyNames().GetEnumerator();
-			enum2.Reset();
+			IEnumerator propertyNameEnumerator = ((INode) m_nodeArchMap).EnumeratePropertyNames().GetEnumerator();
+			propertyNameEnumerator.Reset();
 			int counter = 0;
-			while(enum2.MoveNext())
+			while(propertyNameEnumerator.MoveNext())
 			{
 				counter++;
 			}
 			archMaps = new ArchMap[counter];
 
-			enum2.Reset();
+			propertyNameEnumerator.Reset();
 			int pos=0;
-			while(enum2.MoveNext())
+			while(propertyNameEnumerator.MoveNext())
 			{		
 				String strName;
-				strName = enum2.Current.ToString();
+				strName = propertyNameEnumerator.Current.ToString();
 				// ArchMap is a struct, so its fields can be assigned directly on the array
 				// element.
 				archMaps[pos].CPUType = strName;
